@@ -257,7 +257,7 @@ namespace AMAZON_S3
                 return new InvokeResult("The file name is incorrect") { IsError = true };
             }
             if (!IsExistObject(key))
-                return new InvokeResult("The file being renamed does not exist") { IsError = true };
+                return new InvokeResult("The file being deleted does not exist") { IsError = true };
             var request = new DeleteObjectRequest
             {
                 BucketName = _bucketName,
@@ -281,7 +281,7 @@ namespace AMAZON_S3
                 return new InvokeResult("The folder name is incorrect") { IsError = true };
             }
             if (!IsFolderExists(objectName))
-                return new InvokeResult("The folder being renamed does not exist") { IsError = true };
+                return new InvokeResult("The folder being deleted does not exist") { IsError = true };
             var request = new ListObjectsV2Request
             {
                 BucketName = _bucketName,
