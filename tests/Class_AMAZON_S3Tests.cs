@@ -41,9 +41,14 @@ namespace AMAZON_S3.Tests
             }
         }
 
+        private string[] KeysUnder(string prefix)
+        {
+            return s3.ListObjectsV2(new ListObjectsV2Request { BucketName = Bucket, Prefix = prefix }).S3Objects.Select(o => o.Key).ToArray();
+        }
+
         private bool Exists(string key)
         {
-            return s3.ListObjectsV2(new ListObjectsV2Request { BucketName = Bucket, Prefix = key }).S3Objects.Any(o => o.Key == key);
+            return KeysUnder(key).Contains(key);
         }
 
         private static string[] Keys(Class_AMAZON_S3.InvokeResult result)
@@ -131,7 +136,7 @@ namespace AMAZON_S3.Tests
 
             var result = client.DeleteFolder("delfolder");
             Assert.False(result.IsError, result.Value as string);
-            Assert.Empty(s3.ListObjectsV2(new ListObjectsV2Request { BucketName = Bucket, Prefix = "delfolder/" }).S3Objects);
+            Assert.Empty(KeysUnder("delfolder/"));
             Assert.True(Exists("delfolder2/keep.txt"));
         }
 
@@ -152,7 +157,7 @@ namespace AMAZON_S3.Tests
             var result = client.RenameFolder("renfolder-a", "renfolder-b/");
             Assert.False(result.IsError, result.Value as string);
             Assert.Equal("y", Read("renfolder-b/x/y.txt"));
-            Assert.Empty(s3.ListObjectsV2(new ListObjectsV2Request { BucketName = Bucket, Prefix = "renfolder-a/" }).S3Objects);
+            Assert.Empty(KeysUnder("renfolder-a/"));
         }
 
         [Fact]
