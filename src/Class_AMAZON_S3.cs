@@ -67,15 +67,15 @@ namespace AMAZON_S3
         /// Returns the outer message first, the inner message only when the outer one is blank, and
         /// an empty string when neither has text.
         /// </summary>
-        private string GetErrorM(Exception exM)
+        private string GetErrorMessage(Exception ex)
         {
-            if (!string.IsNullOrWhiteSpace(exM.Message))
+            if (!string.IsNullOrWhiteSpace(ex.Message))
             {
-                return exM.Message;
+                return ex.Message;
             }
-            else if (exM.InnerException != null)
+            else if (ex.InnerException != null)
             {
-                return exM.InnerException.Message;
+                return ex.InnerException.Message;
             }
             else
             {
@@ -105,7 +105,7 @@ namespace AMAZON_S3
             }
             catch (Exception ex)
             {
-                return new InvokeResult(GetErrorM(ex)) { IsError = true };
+                return new InvokeResult(GetErrorMessage(ex)) { IsError = true };
             }
         }
 
@@ -146,7 +146,7 @@ namespace AMAZON_S3
             }
             catch (Exception ex)
             {
-                return new InvokeResult(GetErrorM(ex)) { IsError = true };
+                return new InvokeResult(GetErrorMessage(ex)) { IsError = true };
             }
         }
 
@@ -214,7 +214,7 @@ namespace AMAZON_S3
             }
             catch (Exception ex)
             {
-                return new InvokeResult(GetErrorM(ex)) { IsError = true };
+                return new InvokeResult(GetErrorMessage(ex)) { IsError = true };
             }
 
         }
@@ -246,7 +246,7 @@ namespace AMAZON_S3
             }
             catch (Exception ex)
             {
-                return new InvokeResult(GetErrorM(ex)) { IsError = true };
+                return new InvokeResult(GetErrorMessage(ex)) { IsError = true };
             }
         }
         public InvokeResult DeleteFile(string key)
@@ -270,7 +270,7 @@ namespace AMAZON_S3
             }
             catch (Exception ex)
             {
-                return new InvokeResult(GetErrorM(ex)) { IsError = true };
+                return new InvokeResult(GetErrorMessage(ex)) { IsError = true };
             }
         }
         public InvokeResult DeleteFolder(string folderName)
@@ -312,7 +312,7 @@ namespace AMAZON_S3
             }
             catch (Exception ex)
             {
-                return new InvokeResult(GetErrorM(ex)) { IsError = true };
+                return new InvokeResult(GetErrorMessage(ex)) { IsError = true };
             }
 
         }
@@ -365,7 +365,7 @@ namespace AMAZON_S3
             }
             catch (Exception ex)
             {
-                return new InvokeResult(GetErrorM(ex)) { IsError = true };
+                return new InvokeResult(GetErrorMessage(ex)) { IsError = true };
             }
         }
         private bool IsFolderExists(string folderPrefix)
@@ -431,7 +431,7 @@ namespace AMAZON_S3
             }
             catch (Exception ex)
             {
-                return new InvokeResult(GetErrorM(ex)) { IsError = true };
+                return new InvokeResult(GetErrorMessage(ex)) { IsError = true };
             }
         }
 
