@@ -130,7 +130,7 @@ namespace AMAZON_S3
         {
             try
             {
-                var downLoadPath = CalculateDownLoadPath(objectKey, downloadPath);
+                var downloadFilePath = CalculateDownLoadPath(objectKey, downloadPath);
                 var request = new GetObjectRequest
                 {
                     BucketName = _bucketName,
@@ -140,9 +140,9 @@ namespace AMAZON_S3
                 // Disposing the response closes the network stream once the file has been written.
                 using (var response = s3Client.GetObject(request))
                 {
-                    response.WriteResponseStreamToFile(downLoadPath);
+                    response.WriteResponseStreamToFile(downloadFilePath);
                 }
-                return new InvokeResult(downLoadPath);
+                return new InvokeResult(downloadFilePath);
             }
             catch (Exception ex)
             {
