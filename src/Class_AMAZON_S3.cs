@@ -223,8 +223,7 @@ namespace AMAZON_S3
         {
             try
             {
-                string objName = "";
-                objName = folderName.EndsWith("/") ? folderName : (folderName + "/");
+                string objName = folderName.EndsWith("/") ? folderName : (folderName + "/");
                 // After trimming slashes, a name made only of "/" or whitespace is rejected, e.g.
                 // "///".
                 if (string.IsNullOrWhiteSpace(objName.TrimEnd('/')))
@@ -325,7 +324,7 @@ namespace AMAZON_S3
             };
             try
             {
-                var response = s3Client.GetObjectMetadata(request);
+                s3Client.GetObjectMetadata(request);
                 return true;
             }
             catch (AmazonS3Exception ex) when (ex.StatusCode == HttpStatusCode.NotFound)
